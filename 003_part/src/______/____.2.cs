@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using 数据库.正常程序;
 
 namespace 数据库.数据库设计期
 {
