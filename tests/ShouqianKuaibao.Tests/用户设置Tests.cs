@@ -104,7 +104,9 @@ namespace ShouqianKuaibao.Tests
             设置.维护人手机号 = "13812345678";
             设置.Save();
             Assert.Equal("8", 新仓库().读取("数量").设置值);
-            设置.Reset();
+            // Mono 的 ApplicationSettingsBase.Reset 重置后又把内存中的值保存回去，所以直接调用提供程序的 Reset，
+            // 如同 .NET 的 ApplicationSettingsBase.Reset 所做。
+            设置.Providers.OfType<数据库用户设置提供程序>().Single().Reset(设置.Context);
             Assert.Empty(新仓库().读取全部());
             Assert.Equal(3, new 测试设置().数量);
         }
