@@ -17,6 +17,7 @@ namespace 收钱快报
         {
             try
             {
+                // 加载窗要最先用到 WinForms：Mono 把加载窗关闭时的 WM_QUIT 投递给最先使用 WinForms 的线程。
                 启动加载窗口服务.显示并等待就绪(5000);
 
                 string 数据目录 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "收钱快报");
