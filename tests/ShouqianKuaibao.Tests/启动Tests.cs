@@ -130,6 +130,14 @@ namespace ShouqianKuaibao.Tests
         }
 
         [Fact]
+        public void 找不到的程序集按简单名称从程序目录加载_没有时为null()
+        {
+            var 程序集 = 启动.CurrentDomain_AssemblyResolve(null, new ResolveEventArgs("ShouqianKuaibao.Client, Version=9.9.9.9, Culture=neutral, PublicKeyToken=null"));
+            Assert.Equal("ShouqianKuaibao.Client", 程序集.GetName().Name);
+            Assert.Null(启动.CurrentDomain_AssemblyResolve(null, new ResolveEventArgs("没有这个程序集, Version=1.0.0.0")));
+        }
+
+        [Fact]
         public void 写入剪贴板只在ExternalException时重试三次()
         {
             int 次数 = 0;
