@@ -65,9 +65,7 @@ namespace 收钱快报
         {
             TaskCompletionSource<bool> 当前;
             lock (同步锁) 当前 = 待处理通知;
-            var 已取消 = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            using (取消.Register(() => 已取消.TrySetResult(true)))
-                await Task.WhenAny(当前.Task, 已取消.Task).ConfigureAwait(false);
+            await Task.WhenAny(当前.Task, Task.Delay(Timeout.Infinite, 取消)).ConfigureAwait(false);
             取消.ThrowIfCancellationRequested();
             lock (同步锁)
             {
