@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 
 namespace 收钱快报
 {
@@ -27,7 +28,8 @@ namespace 收钱快报
             try
             {
                 // Surrounding quotes are stripped and percent-escapes decoded before the folder
-                // name is taken; a malformed escape yields no referrer.
+                // name is taken; a malformed escape ('%' without two hex digits) yields no referrer.
+                if (Regex.IsMatch(安装路径, "%(?![0-9A-Fa-f]{2})")) return "";
                 安装路径 = Uri.UnescapeDataString(安装路径.Trim().Trim('"'));
             }
             catch (UriFormatException)

@@ -275,7 +275,7 @@ namespace 数据库
         static public 时间段 FromString(DateTime Now, string 时间段名称)
         {
             时间段枚举 tmduan;
-            if (!Enum.TryParse<时间段枚举>(时间段名称, out tmduan))
+            if (!Enum.TryParse<时间段枚举>(时间段名称, out tmduan) || !Enum.IsDefined(typeof(时间段枚举), 时间段名称))
                 return null;
 
             return 时间段.From时间段枚举(Now, tmduan);

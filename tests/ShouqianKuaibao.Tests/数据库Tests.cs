@@ -18,6 +18,10 @@ namespace ShouqianKuaibao.Tests
             Assert.Equal(new DateTime(2026, 5, 13), 今天.Min);
             Assert.Equal(new DateTime(2026, 5, 14), 今天.Max);
             Assert.Null(时间段.FromString(now, "明天"));
+            Assert.Null(时间段.FromString(now, "99"));
+            Assert.Null(时间段.FromString(now, "2"));
+            Assert.Null(时间段.FromString(now, " 今天"));
+            Assert.Null(时间段.FromString(now, null));
             Assert.True(时间段.FromString(now, "全部").IsAll);
         }
 
