@@ -40,11 +40,14 @@ static public class 基础功能
         if (key == null)
             key = k.CreateSubKey(项, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryOptions.None);
 
-        try
+        using (key)
         {
-            key.SetValue(名, value); return true;
+            try
+            {
+                key.SetValue(名, value); return true;
+            }
+            catch (Exception) { }
         }
-        catch (Exception) { }
         return false;
     }
 
@@ -103,7 +106,8 @@ static public class 基础功能
 
     /// <summary>
     /// Compares in 4-byte native integers, so the sign follows the integer difference of the first
-    /// unequal chunk, not byte-by-byte order. Null sorts before non-null.
+    /// unequal chunk, not byte-by-byte order. Null sorts before non-null, and a shorter array
+    /// before a longer one.
     /// </summary>
     unsafe static public int 比较(byte[] bs1, byte[] bs2)
     {
@@ -115,6 +119,7 @@ static public class 基础功能
         else
         {
             if (bs2 == null) return 1;
+            else if (bs1.Length != bs2.Length || bs1.Length == 0) return bs1.Length - bs2.Length;
             else
             {
                 fixed (byte* p1 = bs1, p2 = bs2)
@@ -157,14 +162,15 @@ static public class 基础功能
     }
 
     /// <summary>
-    /// bs2 must hold at least one byte, because bs2[0] is read as a quick filter before the full
-    /// compare.
+    /// bs2[0] is read as a quick filter before the full compare; an empty bs2 is contained in any
+    /// non-empty bs1.
     /// </summary>
     static public bool 包含(this byte[] bs1, byte[] bs2)
     {
         if (bs1 == null || bs2 == null) return false;
         else if (bs1.Length == 0) return false;
         else if (bs1.Length < bs2.Length) return false;
+        else if (bs2.Length == 0) return true;
         byte b0 = bs2[0];
         // Last start index where bs2 still fits. Lengths 10 and 3 give 7.
         int max = bs1.Length - bs2.Length;
@@ -204,11 +210,12 @@ static public class 基础功能
     }
     /// <summary>
     /// Compares bs2.Length bytes of bs1 starting at start. The caller must ensure that many bytes
-    /// remain.
+    /// remain. An empty bs2 is equal at any start.
     /// </summary>
     unsafe static public bool 等于(this byte[] bs1, int start, byte[] bs2)
     {
         int v1 = bs2.Length;
+        if (v1 == 0) return true;
         fixed (byte* p1 = &bs1[start], p2 = bs2)
         {
             if (v1 < 4)

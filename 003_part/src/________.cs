@@ -142,8 +142,10 @@ namespace 数据库
                         }
                         // An earlier unconfirmed batch on a shared object blocks this one; the
                         // blocked batch records the root failure so only that root is reported and
-                        // recovered.
+                        // recovered. A batch that runs its own save drops the link of an earlier
+                        // block, so its own failure is the root.
                         异步保存回执[] 未完成 = 查找对象未决失败(回执);
+                        回执.根失败 = null;
                         if (未完成.Length != 0)
                         {
                             回执.根失败 = 未完成[0];

@@ -29,11 +29,13 @@ public class 布局框 : FlowLayoutPanel
     {
         try
         {
-            // Exceptions from the base handler are swallowed so the border pass below still runs.
+            // Exceptions from the base handler are reported as WinForms reports a throwing window
+            // procedure, so the border pass below still runs.
             base.WndProc(ref m);
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            Application.OnThreadException(e);
         }
         if (m.Msg == 重画自己)
         {
@@ -54,6 +56,7 @@ public class 布局框 : FlowLayoutPanel
                 // panel draws from x=0 to x=99.
                 g.DrawRectangle(pen, 0, 0, Width - 1, Height - 1);
                 pen.Dispose();
+                g.Dispose();
             }
             m.Result = IntPtr.Zero;
             基础窗口类.ReleaseDC(m.HWnd, hdc);

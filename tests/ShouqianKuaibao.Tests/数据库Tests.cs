@@ -85,6 +85,9 @@ namespace ShouqianKuaibao.Tests
             Assert.False(new byte[] { 1, 2, 3 }.等于(new byte[] { 1, 2, 4 }));
             Assert.True(new byte[0].等于(new byte[0]));
             Assert.False(((byte[])null).包含(new byte[] { 1 }));
+            Assert.True(长.包含(new byte[0]));
+            Assert.True(长.Start包含(new byte[0]));
+            Assert.True(长.End包含(new byte[0]));
 
             Assert.Equal(0, 基础功能.比较(new byte[] { 1, 2, 3, 4, 5, 6 }, new byte[] { 1, 2, 3, 4, 5, 6 }));
             Assert.True(基础功能.比较(new byte[] { 1, 2, 3 }, new byte[] { 1, 2, 4 }) < 0);
@@ -92,6 +95,9 @@ namespace ShouqianKuaibao.Tests
             Assert.NotEqual(0, 基础功能.比较(new byte[] { 1, 2, 3, 4, 5, 6 }, new byte[] { 1, 2, 3, 4, 5, 7 }));
             Assert.True(基础功能.比较(null, new byte[] { 1 }) < 0);
             Assert.Equal(0, 基础功能.比较(null, null));
+            Assert.Equal(0, 基础功能.比较(new byte[0], new byte[0]));
+            Assert.True(基础功能.比较(new byte[] { 1, 2, 3, 4, 0 }, new byte[] { 1, 2, 3, 4 }) > 0);
+            Assert.True(基础功能.比较(new byte[] { 1, 2 }, new byte[] { 1, 2, 3 }) < 0);
         }
 
         [Fact]
@@ -168,6 +174,30 @@ namespace ShouqianKuaibao.Tests
             Assert.Equal(1, 队列.接收(new object[] { "无关" }, false, false).等待完成(五秒));
             lock (报告) Assert.Equal(new[] { 一 }, 报告);
             Assert.Throws<异步保存未完成异常>(() => 队列.已完成);
+        }
+
+        [Fact]
+        public void 回滚恢复后被阻止的批次自身保存失败时报告它自己()
+        {
+            var 报告 = new List<异步保存回执>();
+            var 对象 = new object();
+            int 次数 = 0;
+            var 队列 = new 异步保存责任队列((数据, 仅添加) =>
+            {
+                if (++次数 == 1) throw new 已回滚保存异常(new InvalidOperationException("已回滚"), () => 1);
+                throw new InvalidOperationException("磁盘已满");
+            }, r => { lock (报告) 报告.Add(r); });
+            var 一 = 队列.接收(new[] { 对象 }, false, false);
+            Assert.Throws<异步保存未完成异常>(() => 一.等待完成(五秒));
+            var 二 = 队列.接收(new[] { 对象 }, false, false);
+            Assert.Throws<异步保存未完成异常>(() => 二.等待完成(五秒));
+            Assert.Throws<异步保存未完成异常>(() => 队列.等待当前完成(五秒, false, true));
+            Assert.Equal(异步保存阶段.已提交, 一.阶段);
+            lock (报告) Assert.Equal(new[] { 一, 二 }, 报告);
+            var 三 = 队列.接收(new[] { 对象 }, false, false);
+            var 阻止 = (异步保存未完成异常)Assert.Throws<异步保存未完成异常>(() => 三.等待完成(五秒)).InnerException;
+            Assert.Equal(new[] { 二 }, 阻止.未决回执);
+            Assert.Equal("磁盘已满", 阻止.InnerException.Message);
         }
 
         [Fact]

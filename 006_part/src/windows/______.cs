@@ -244,11 +244,11 @@ namespace windows
                     {
                         if(已释放||!已启动调度||!自动清理启用字段)
                             return;
-                        // 尝试开始 takes 同步锁 again, which is allowed because Monitor locks are
-                        // re-entrant. Holding the lock here keeps a concurrent disable or Dispose
-                        // from coming between the check and the start.
-                        尝试开始(磁盘清理请求.自动请求(触发原因));
                     }
+                    // 尝试开始 is called outside 同步锁, because it raises progress events and a
+                    // handler waiting on a thread that takes the lock would deadlock. It checks a
+                    // disable or Dispose again under the lock, and 执行 once more before the run.
+                    尝试开始(磁盘清理请求.自动请求(触发原因));
                 }catch{}
             });
         }
