@@ -193,11 +193,12 @@ namespace ShouqianKuaibao.Tests
             Assert.Throws<异步保存未完成异常>(() => 二.等待完成(五秒));
             Assert.Throws<异步保存未完成异常>(() => 队列.等待当前完成(五秒, false, true));
             Assert.Equal(异步保存阶段.已提交, 一.阶段);
-            lock (报告) Assert.Equal(new[] { 一, 二 }, 报告);
             var 三 = 队列.接收(new[] { 对象 }, false, false);
             var 阻止 = (异步保存未完成异常)Assert.Throws<异步保存未完成异常>(() => 三.等待完成(五秒)).InnerException;
             Assert.Equal(new[] { 二 }, 阻止.未决回执);
             Assert.Equal("磁盘已满", 阻止.InnerException.Message);
+            // 报告失败 runs after the lock is released; the worker reported 二 before it took 三.
+            lock (报告) Assert.Equal(new[] { 一, 二 }, 报告);
         }
 
         [Fact]
