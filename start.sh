@@ -4,5 +4,5 @@ set -e
 cd "$(dirname "$0")"
 mkdir -p stubs/bin
 [ stubs/bin/libuser32.so -nt stubs/user32.c ] || cc -shared -fPIC -o stubs/bin/libuser32.so stubs/user32.c
-dotnet build 002_part -nologo -v q -clp:ErrorsOnly
-LD_LIBRARY_PATH="$PWD/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" exec mono 002_part/bin/Debug/net48/收钱快报.exe "$@"
+dotnet build 收钱快报 -nologo -v q -clp:ErrorsOnly
+LD_LIBRARY_PATH="$PWD/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" exec mono 收钱快报/bin/Debug/net48/收钱快报.exe "$@"
