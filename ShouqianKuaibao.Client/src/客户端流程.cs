@@ -474,8 +474,7 @@ namespace 收钱快报
                 if (!shouldCheck()) return true;
                 await restore(token).ConfigureAwait(false);
                 token.ThrowIfCancellationRequested();
-                var done = !shouldCheck() || await refreshed().ConfigureAwait(false);
-                return done;
+                return !shouldCheck() || await refreshed().ConfigureAwait(false);
             }, failed, cancellation, delay);
         }
 

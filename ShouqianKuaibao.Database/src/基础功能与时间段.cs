@@ -203,8 +203,7 @@ static public class 基础功能
     {
         if (bs1 == bs2) return true;
         else if (bs1 == null || bs2 == null) return false;
-        int v1 = bs1.Length;
-        if (v1 != bs2.Length) return false;
+        if (bs1.Length != bs2.Length) return false;
         else if (bs1.Length == 0) return true;
         return bs1.等于(0, bs2);
     }
@@ -281,11 +280,11 @@ namespace 数据库
         /// </summary>
         static public 时间段 FromString(DateTime Now, string 时间段名称)
         {
-            时间段枚举 tmduan;
-            if (!Enum.TryParse<时间段枚举>(时间段名称, out tmduan) || !Enum.IsDefined(typeof(时间段枚举), 时间段名称))
+            时间段枚举 枚举值;
+            if (!Enum.TryParse<时间段枚举>(时间段名称, out 枚举值) || !Enum.IsDefined(typeof(时间段枚举), 时间段名称))
                 return null;
 
-            return 时间段.From时间段枚举(Now, tmduan);
+            return 时间段.From时间段枚举(Now, 枚举值);
         }
         static public 时间段 From时间段枚举(DateTime Now, 时间段.时间段枚举 时间段)
         {
@@ -331,7 +330,7 @@ namespace 数据库
                     case 时间段枚举.近一周:
                         // Seven whole days ending with today.
                         结果.Min = d.AddDays(-6);
-                        结果.Max = d.Date.AddDays(1);
+                        结果.Max = d.AddDays(1);
                         break;
                     case 时间段枚举.本月:
                     case 时间段枚举.上月:

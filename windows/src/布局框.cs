@@ -42,12 +42,8 @@ public class 布局框 : FlowLayoutPanel
             // The window DC covers the non-client area, so the border lands on the outer edge; it
             // is released after drawing.
             IntPtr hdc = 基础窗口类.GetWindowDC(m.HWnd);
-            if ((int)hdc == 0) return;
-            Boolean 虚拟机;
-
-            虚拟机 = (BorderStyle == BorderStyle.FixedSingle);
-
-            if (虚拟机)
+            if (hdc == IntPtr.Zero) return;
+            if (BorderStyle == BorderStyle.FixedSingle)
             {
                 Pen pen = new Pen(收钱快报.主题.边框颜色, 1f);
                 Graphics g = Graphics.FromHdc(hdc);

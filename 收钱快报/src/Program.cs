@@ -10,7 +10,7 @@ namespace 收钱快报 {
             启动.运行(args);
         }
 
-        static void CurrentDomain_AssemblyLoad(object sender, System.AssemblyLoadEventArgs args) {
+        static void CurrentDomain_AssemblyLoad(object sender, AssemblyLoadEventArgs args) {
         }
     }
 }

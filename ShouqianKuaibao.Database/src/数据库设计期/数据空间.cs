@@ -8,8 +8,7 @@ namespace 数据库.数据库设计期
         /// </summary>
         private int 创建对象(int 类型)
         {
-            int 数据空间ID = 0;
-            return 数据空间ID;
+            return 0;
         }
 
         private int 创建类型()

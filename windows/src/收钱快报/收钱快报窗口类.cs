@@ -15,7 +15,7 @@ namespace 收钱快报
             base.Font = 主题.字体;
         }
 
-        public Boolean isActivat;
+        public Boolean isActivated;
         private static List<Action> 空闲事情s = new List<Action>();
 
         public static void 添加唯一空闲执行(Action a)
@@ -86,16 +86,16 @@ namespace 收钱快报
 
         private void 检查遮挡()
         {
-            isActivat = true;
+            isActivated = true;
             if (TopMost || this.isDialog || !this.Visible) return;
             添加唯一空闲执行(() =>
             {
                 try
                 {
-                    // The delay lets activation settle; a deactivation meanwhile clears isActivat
+                    // The delay lets activation settle; a deactivation meanwhile clears isActivated
                     // and cancels the raise.
                     延时(150);
-                    if (this.IsDisposed || !this.isActivat) return;
+                    if (this.IsDisposed || !this.isActivated) return;
                     // A covered window is raised; otherwise TopMost returns to the 置顶 setting.
                     if (IsOverlapped(this)) TopMost = true;
                     else TopMost = 置顶;
@@ -109,7 +109,7 @@ namespace 收钱快报
         protected override void OnDeactivate(EventArgs e) // 显示置顶
         {
             base.OnDeactivate(e);
-            isActivat = false;
+            isActivated = false;
             // TopMost is left as it is when the owner is topmost or this is a dialog.
             if (Owner != null && Owner.TopMost) return;
             if (isDialog) return;
