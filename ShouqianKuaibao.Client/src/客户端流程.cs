@@ -1,4 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Runtime.Serialization;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace 收钱快报
 {
@@ -9,16 +18,16 @@ namespace 收钱快报
     internal static class 运维取票协调<T>
     {
         private static readonly object 同步锁 = new object();
-        private static readonly System.Collections.Generic.Dictionary<string, System.Threading.Tasks.TaskCompletionSource<T>> 在途 =
-            new System.Collections.Generic.Dictionary<string, System.Threading.Tasks.TaskCompletionSource<T>>(
-                System.StringComparer.Ordinal);
+        private static readonly Dictionary<string, TaskCompletionSource<T>> 在途 =
+            new Dictionary<string, TaskCompletionSource<T>>(
+                StringComparer.Ordinal);
 
-        internal static System.Threading.Tasks.Task<T> 执行(string device,
-            Func<System.Threading.Tasks.Task<T>> operation,
-            System.Threading.CancellationToken stopping)
+        internal static Task<T> 执行(string device,
+            Func<Task<T>> operation,
+            CancellationToken stopping)
         {
             stopping.ThrowIfCancellationRequested();
-            System.Threading.Tasks.TaskCompletionSource<T> source;
+            TaskCompletionSource<T> source;
             bool owner = false;
             lock (同步锁)
             {
@@ -27,8 +36,8 @@ namespace 收钱快报
                     // RunContinuationsAsynchronously stops waiters' continuations from running
                     // inline inside TrySet*, which would otherwise execute them on the owner's
                     // thread.
-                    source = new System.Threading.Tasks.TaskCompletionSource<T>(
-                        System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
+                    source = new TaskCompletionSource<T>(
+                        TaskCreationOptions.RunContinuationsAsynchronously);
                     在途.Add(device, source);
                     owner = true;
                 }
@@ -39,17 +48,17 @@ namespace 收钱快报
             return 等待(source.Task, stopping);
         }
 
-        private static async System.Threading.Tasks.Task 运行(string device,
-            System.Threading.Tasks.TaskCompletionSource<T> source,
-            Func<System.Threading.Tasks.Task<T>> operation)
+        private static async Task 运行(string device,
+            TaskCompletionSource<T> source,
+            Func<Task<T>> operation)
         {
             T result = default;
-            System.Exception failure = null;
+            Exception failure = null;
             try
             {
                 result = await operation().ConfigureAwait(false);
             }
-            catch (System.Exception error)
+            catch (Exception error)
             {
                 failure = error;
             }
@@ -59,7 +68,7 @@ namespace 收钱快报
                 // completion then starts a fresh operation instead of joining a finished one.
                 lock (同步锁)
                 {
-                    System.Threading.Tasks.TaskCompletionSource<T> current;
+                    TaskCompletionSource<T> current;
                     // Only the entry this call added is removed: if a later caller for the same
                     // device already holds a new source under the key, that entry stays in place.
                     if (在途.TryGetValue(device, out current) && current == source)
@@ -68,7 +77,7 @@ namespace 收钱快报
             }
             // A cancelled operation cancels the shared task for every caller waiting on it, not
             // just the one that started it.
-            if (failure is System.OperationCanceledException) source.TrySetCanceled();
+            if (failure is OperationCanceledException) source.TrySetCanceled();
             else if (failure != null)
             {
                 source.TrySetException(failure);
@@ -83,14 +92,14 @@ namespace 收钱快报
         /// Lets one caller stop waiting without cancelling the shared operation that other callers
         /// still depend on.
         /// </summary>
-        private static async System.Threading.Tasks.Task<T> 等待(
-            System.Threading.Tasks.Task<T> task, System.Threading.CancellationToken stopping)
+        private static async Task<T> 等待(
+            Task<T> task, CancellationToken stopping)
         {
-            var canceled = new System.Threading.Tasks.TaskCompletionSource<bool>(
-                System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
+            var canceled = new TaskCompletionSource<bool>(
+                TaskCreationOptions.RunContinuationsAsynchronously);
             using (stopping.Register(() => canceled.TrySetResult(true)))
             {
-                await System.Threading.Tasks.Task.WhenAny(task, canceled.Task).ConfigureAwait(false);
+                await Task.WhenAny(task, canceled.Task).ConfigureAwait(false);
                 // When both tasks finish together, cancellation takes precedence over the result.
                 stopping.ThrowIfCancellationRequested();
                 return await task.ConfigureAwait(false);
@@ -104,12 +113,12 @@ namespace 收钱快报
         /// Acquires the gate by polling in 50 ms slices so a cancelled caller stops queueing behind
         /// a long WCF call. Cancellation is checked again once the lock is held, before running.
         /// </summary>
-        internal static T 执行<T>(object gate, System.Threading.CancellationToken cancellation, Func<T> operation)
+        internal static T 执行<T>(object gate, CancellationToken cancellation, Func<T> operation)
         {
             cancellation.ThrowIfCancellationRequested();
-            while (!System.Threading.Monitor.TryEnter(gate, 50)) cancellation.ThrowIfCancellationRequested();
+            while (!Monitor.TryEnter(gate, 50)) cancellation.ThrowIfCancellationRequested();
             try { cancellation.ThrowIfCancellationRequested(); return operation(); }
-            finally { System.Threading.Monitor.Exit(gate); }
+            finally { Monitor.Exit(gate); }
         }
     }
 
@@ -126,7 +135,7 @@ namespace 收钱快报
             if (result != null)
             {
                 try { register(); }
-                catch (System.Exception) { }
+                catch (Exception) { }
             }
             return result;
         }
@@ -137,11 +146,11 @@ namespace 收钱快报
         /// </summary>
         internal static string 创建签名挑战(bool desktop, long issuedAt, string nonce)
         {
-            using (var sha = System.Security.Cryptography.SHA256.Create())
+            using (var sha = SHA256.Create())
             {
-                return System.Convert.ToBase64String(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(
+                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(
                     "sqbb-installation-code-v1\n" + (desktop ? "desktop" : "control") + "\n" +
-                    issuedAt.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\n" + nonce)));
+                    issuedAt.ToString(CultureInfo.InvariantCulture) + "\n" + nonce)));
             }
         }
 
@@ -151,7 +160,7 @@ namespace 收钱快报
         /// or cancellation mid-way yields null rather than a result for a stale device.
         /// </summary>
         internal static string 使用设备会话(Func<bool> current, Func<string> issue,
-            Func<bool> restore, System.Threading.CancellationToken stopping)
+            Func<bool> restore, CancellationToken stopping)
         {
             if (stopping.IsCancellationRequested || !current()) return null;
             var first = issue();
@@ -165,27 +174,27 @@ namespace 收钱快报
         /// Tries the trusted path for up to 8 s, then falls back. Results are dropped, with
         /// OperationCanceledException, if the current device changed meanwhile.
         /// </summary>
-        internal static async System.Threading.Tasks.Task<string> 获取(string device,
-            Func<string> currentDevice, Func<System.Threading.CancellationToken, string> trusted,
-            Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<string>> fallback,
-            System.Threading.CancellationToken stopping)
+        internal static async Task<string> 获取(string device,
+            Func<string> currentDevice, Func<CancellationToken, string> trusted,
+            Func<CancellationToken, Task<string>> fallback,
+            CancellationToken stopping)
         {
             stopping.ThrowIfCancellationRequested();
             if (string.IsNullOrWhiteSpace(device) || currentDevice() != device)
-                throw new System.OperationCanceledException();
+                throw new OperationCanceledException();
             string address = null;
-            using (var limit = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(stopping))
+            using (var limit = CancellationTokenSource.CreateLinkedTokenSource(stopping))
             using (var diagnostic = 微信扫码登录诊断.开始请求("CreateInstallationControlCode"))
             {
-                limit.CancelAfter(System.TimeSpan.FromSeconds(8));
+                limit.CancelAfter(TimeSpan.FromSeconds(8));
                 var token = limit.Token;
                 // Task.Run keeps a blocking trusted call from holding up the timeout. WhenAny
                 // below returns on timeout even if the call ignores the token.
-                var request = System.Threading.Tasks.Task.Run(() => trusted(token), token);
+                var request = Task.Run(() => trusted(token), token);
                 try
                 {
-                    if (await System.Threading.Tasks.Task.WhenAny(
-                        request, System.Threading.Tasks.Task.Delay(System.Threading.Timeout.Infinite, token)
+                    if (await Task.WhenAny(
+                        request, Task.Delay(Timeout.Infinite, token)
                     ).ConfigureAwait(false) == request)
                     {
                         address = await request.ConfigureAwait(false);
@@ -197,20 +206,20 @@ namespace 收钱快报
                         // The abandoned request keeps running. This continuation observes its
                         // eventual fault so it is not reported as unobserved.
                         request.ContinueWith(failed => { _ = failed.Exception; },
-                            System.Threading.CancellationToken.None,
-                            System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted,
-                            System.Threading.Tasks.TaskScheduler.Default);
+                            CancellationToken.None,
+                            TaskContinuationOptions.OnlyOnFaulted,
+                            TaskScheduler.Default);
                     }
                 }
-                catch (System.Exception error) { diagnostic?.失败(error); }
+                catch (Exception error) { diagnostic?.失败(error); }
             }
             stopping.ThrowIfCancellationRequested();
-            if (currentDevice() != device) throw new System.OperationCanceledException();
+            if (currentDevice() != device) throw new OperationCanceledException();
             if (地址有效(address)) return address;
             address = await fallback(stopping).ConfigureAwait(false);
             stopping.ThrowIfCancellationRequested();
-            if (currentDevice() != device) throw new System.OperationCanceledException();
-            if (!地址有效(address)) throw new System.InvalidOperationException("暂时无法取得设备二维码。");
+            if (currentDevice() != device) throw new OperationCanceledException();
+            if (!地址有效(address)) throw new InvalidOperationException("暂时无法取得设备二维码。");
             return address;
         }
 
@@ -222,49 +231,49 @@ namespace 收钱快报
         /// </summary>
         private static bool 地址有效(string address)
         {
-            System.Uri uri;
-            return System.Uri.TryCreate(address, System.UriKind.Absolute, out uri) &&
+            Uri uri;
+            return Uri.TryCreate(address, UriKind.Absolute, out uri) &&
                 uri.Scheme == "https" && uri.Host == "mobile.payhub.example" && uri.IsDefaultPort &&
                 uri.AbsolutePath == "/mobile/index.ashx" && uri.UserInfo.Length == 0 && uri.Fragment.Length == 0 &&
-                System.Text.RegularExpressions.Regex.IsMatch(uri.Query, "\\A\\?token=[A-Za-z0-9_-]{16,128}\\z");
+                Regex.IsMatch(uri.Query, "\\A\\?token=[A-Za-z0-9_-]{16,128}\\z");
         }
     }
 
-    [System.Runtime.Serialization.DataContract(Namespace = @"urn:sqbb:agent-users:v1")]
+    [DataContract(Namespace = @"urn:sqbb:agent-users:v1")]
     public sealed class AgentUserRow
     {
-        [System.Runtime.Serialization.DataMember] public string Id { get; set; }
-        [System.Runtime.Serialization.DataMember] public string Name { get; set; }
-        [System.Runtime.Serialization.DataMember] public string Maintainer { get; set; }
-        [System.Runtime.Serialization.DataMember] public string Phone { get; set; }
-        [System.Runtime.Serialization.DataMember] public string WeChat { get; set; }
-        [System.Runtime.Serialization.DataMember] public string Referrer { get; set; }
-        [System.Runtime.Serialization.DataMember] public string Status { get; set; }
-        [System.Runtime.Serialization.DataMember] public string Accounts { get; set; }
-        [System.Runtime.Serialization.DataMember] public string RemoteCode { get; set; }
-        [System.Runtime.Serialization.DataMember] public System.DateTime Registered { get; set; }
-        [System.Runtime.Serialization.DataMember] public System.DateTime Active { get; set; }
-        [System.Runtime.Serialization.DataMember] public System.DateTime Expires { get; set; }
-        [System.Runtime.Serialization.DataMember] public float Paid { get; set; }
-        [System.Runtime.Serialization.DataMember] public float Revenue { get; set; }
-        [System.Runtime.Serialization.DataMember] public int TransferDays { get; set; }
-        [System.Runtime.Serialization.DataMember] public int Version { get; set; }
-        [System.Runtime.Serialization.DataMember] public long SystemVersion { get; set; }
-        [System.Runtime.Serialization.DataMember] public int Membership { get; set; }
+        [DataMember] public string Id { get; set; }
+        [DataMember] public string Name { get; set; }
+        [DataMember] public string Maintainer { get; set; }
+        [DataMember] public string Phone { get; set; }
+        [DataMember] public string WeChat { get; set; }
+        [DataMember] public string Referrer { get; set; }
+        [DataMember] public string Status { get; set; }
+        [DataMember] public string Accounts { get; set; }
+        [DataMember] public string RemoteCode { get; set; }
+        [DataMember] public DateTime Registered { get; set; }
+        [DataMember] public DateTime Active { get; set; }
+        [DataMember] public DateTime Expires { get; set; }
+        [DataMember] public float Paid { get; set; }
+        [DataMember] public float Revenue { get; set; }
+        [DataMember] public int TransferDays { get; set; }
+        [DataMember] public int Version { get; set; }
+        [DataMember] public long SystemVersion { get; set; }
+        [DataMember] public int Membership { get; set; }
     }
 
-    [System.Runtime.Serialization.DataContract(Namespace = @"urn:sqbb:agent-users:v1")]
+    [DataContract(Namespace = @"urn:sqbb:agent-users:v1")]
     public sealed class AgentUserPage
     {
         /// <summary>
         /// Upper bound on rows per page. A larger page is rejected as malformed.
         /// </summary>
         public const int PageSize = 200;
-        [System.Runtime.Serialization.DataMember] public string OwnerId { get; set; }
-        [System.Runtime.Serialization.DataMember] public AgentUserRow[] Rows { get; set; }
-        [System.Runtime.Serialization.DataMember] public bool HasMore { get; set; }
-        [System.Runtime.Serialization.DataMember] public System.DateTime NextRegistered { get; set; }
-        [System.Runtime.Serialization.DataMember] public string NextId { get; set; }
+        [DataMember] public string OwnerId { get; set; }
+        [DataMember] public AgentUserRow[] Rows { get; set; }
+        [DataMember] public bool HasMore { get; set; }
+        [DataMember] public DateTime NextRegistered { get; set; }
+        [DataMember] public string NextId { get; set; }
     }
 
     public static class 用户列表同步流程
@@ -274,39 +283,39 @@ namespace 收钱快报
         /// owner, contain no duplicate or out-of-order ids, and report a next cursor equal to its
         /// own last row. Otherwise the sync aborts before that page is saved.
         /// </summary>
-        public static int 执行(Func<System.DateTime, string, AgentUserPage> 读取,
+        public static int 执行(Func<DateTime, string, AgentUserPage> 读取,
             Action<AgentUserRow[]> 保存, Action<int> 已保存, Func<bool> 当前有效)
         {
             string afterId = null, owner = null;
-            System.DateTime afterTime = default(System.DateTime);
+            DateTime afterTime = default(DateTime);
             int total = 0;
-            var seen = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
+            var seen = new HashSet<string>(StringComparer.Ordinal);
             while (true)
             {
                 检查有效(当前有效);
                 var page = 读取(afterTime, afterId);
                 检查有效(当前有效);
                 if (page == null || page.Rows == null || string.IsNullOrWhiteSpace(page.OwnerId))
-                    throw new System.IO.IOException("用户列表未返回有效结果，请重新刷新。");
-                if (owner != null && owner != page.OwnerId) throw new System.IO.IOException("推荐归属发生变化，请重新刷新。");
+                    throw new IOException("用户列表未返回有效结果，请重新刷新。");
+                if (owner != null && owner != page.OwnerId) throw new IOException("推荐归属发生变化，请重新刷新。");
                 owner = page.OwnerId;
                 // A page that claims more rows but is empty would loop forever on the same cursor.
                 if (page.Rows.Length > AgentUserPage.PageSize || (page.HasMore && page.Rows.Length == 0))
-                    throw new System.IO.IOException("用户列表分页结果不完整。");
+                    throw new IOException("用户列表分页结果不完整。");
                 var previousTime = afterTime; string previousId = afterId;
                 foreach (var row in page.Rows)
                 {
                     if (row == null || string.IsNullOrWhiteSpace(row.Id))
-                        throw new System.IO.IOException("用户列表包含无效设备标识，请检查服务端资料。");
+                        throw new IOException("用户列表包含无效设备标识，请检查服务端资料。");
                     // The first row of a later page is compared with the previous cursor, so
                     // ordering is enforced across page boundaries as well as within a page.
                     if (!seen.Add(row.Id) || (previousId != null &&
                         !在后方(row.Registered, row.Id, previousTime, previousId)))
-                        throw new System.IO.IOException("用户列表分页顺序异常，请重新刷新。");
+                        throw new IOException("用户列表分页顺序异常，请重新刷新。");
                     previousTime = row.Registered; previousId = row.Id;
                 }
                 if (page.HasMore && (page.NextId != previousId || page.NextRegistered != previousTime))
-                    throw new System.IO.IOException("用户列表分页位置未确认。");
+                    throw new IOException("用户列表分页位置未确认。");
                 // Validity is rechecked right before saving, so rows are not written after the
                 // session has changed.
                 检查有效(当前有效);
@@ -323,8 +332,8 @@ namespace 收钱快报
         /// True when the row sorts strictly after the previous one in descending order. Equal times
         /// are broken by ordinal id, also descending, so an identical (time, id) pair fails.
         /// </summary>
-        internal static bool 在后方(System.DateTime time, string id,
-            System.DateTime previousTime, string previousId)
+        internal static bool 在后方(DateTime time, string id,
+            DateTime previousTime, string previousId)
         {
             return time < previousTime || (time == previousTime &&
                 string.CompareOrdinal(id, previousId) < 0);
@@ -332,7 +341,7 @@ namespace 收钱快报
 
         public static void 检查有效(Func<bool> current)
         {
-            if (!current()) throw new System.OperationCanceledException();
+            if (!current()) throw new OperationCanceledException();
         }
     }
 
@@ -348,14 +357,14 @@ namespace 收钱快报
         private string openId;
         private long generation;
         private long identityGeneration;
-        private System.Threading.CancellationTokenSource identityLifetime =
-            new System.Threading.CancellationTokenSource();
+        private CancellationTokenSource identityLifetime =
+            new CancellationTokenSource();
 
         public string OpenId { get { lock (gate) return openId; } }
 
         public void 设置设备(string device)
         {
-            System.Threading.CancellationTokenSource expired;
+            CancellationTokenSource expired;
             lock (gate)
             {
                 if (deviceId == device) return;
@@ -364,7 +373,7 @@ namespace 收钱快报
                 generation++;
                 identityGeneration++;
                 expired = identityLifetime;
-                identityLifetime = new System.Threading.CancellationTokenSource();
+                identityLifetime = new CancellationTokenSource();
             }
             // Cancel and dispose run outside the lock so callbacks registered on the token cannot
             // run while the gate is held.
@@ -378,9 +387,9 @@ namespace 收钱快报
                 !string.IsNullOrWhiteSpace(openId);
         }
 
-        public async System.Threading.Tasks.Task<bool> 恢复(string device,
-            Func<string, System.Threading.CancellationToken, System.Threading.Tasks.Task<string>> read,
-            System.Threading.CancellationToken cancellation)
+        public async Task<bool> 恢复(string device,
+            Func<string, CancellationToken, Task<string>> read,
+            CancellationToken cancellation)
         {
             long current;
             lock (gate)
@@ -391,7 +400,7 @@ namespace 收钱快报
                 current = ++generation;
             }
             var identity = await read(device, cancellation).ConfigureAwait(false);
-            System.Threading.CancellationTokenSource previous = null;
+            CancellationTokenSource previous = null;
             bool loggedIn;
             lock (gate)
             {
@@ -404,7 +413,7 @@ namespace 收钱快报
                 {
                     identityGeneration++;
                     previous = identityLifetime;
-                    identityLifetime = new System.Threading.CancellationTokenSource();
+                    identityLifetime = new CancellationTokenSource();
                 }
                 openId = next;
                 loggedIn = openId != null;
@@ -443,10 +452,10 @@ namespace 收钱快报
         public string DeviceId { get; }
         public string OpenId { get; }
         internal long Generation { get; }
-        public System.Threading.CancellationToken Cancellation { get; }
+        public CancellationToken Cancellation { get; }
 
         internal 微信账号快照(string device, string identity, long generation,
-            System.Threading.CancellationToken cancellation)
+            CancellationToken cancellation)
         {
             DeviceId = device;
             OpenId = identity;
@@ -461,13 +470,13 @@ namespace 收钱快报
         /// Runs the restore-and-verify step on each trigger notification. The step returns true
         /// once no check is needed or the refresh is confirmed.
         /// </summary>
-        public static System.Threading.Tasks.Task 按通知运行(消息同步触发器 trigger,
+        public static Task 按通知运行(消息同步触发器 trigger,
             Func<bool> shouldCheck,
-            Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<bool>> restore,
-            Func<System.Threading.Tasks.Task<bool>> refreshed,
-            Action<System.Exception> failed,
-            System.Threading.CancellationToken cancellation,
-            Func<System.TimeSpan, System.Threading.CancellationToken, System.Threading.Tasks.Task> delay = null)
+            Func<CancellationToken, Task<bool>> restore,
+            Func<Task<bool>> refreshed,
+            Action<Exception> failed,
+            CancellationToken cancellation,
+            Func<TimeSpan, CancellationToken, Task> delay = null)
         {
             return trigger.运行(async token =>
             {
@@ -478,35 +487,35 @@ namespace 收钱快报
             }, failed, cancellation, delay);
         }
 
-        public static async System.Threading.Tasks.Task 运行(Func<bool> shouldCheck,
-            Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<bool>> restore,
-            Action refreshed, Action<System.Exception> failed,
-            System.Threading.CancellationToken cancellation,
-            Func<System.TimeSpan, System.Threading.CancellationToken,
-                System.Threading.Tasks.Task> delay = null)
+        public static async Task 运行(Func<bool> shouldCheck,
+            Func<CancellationToken, Task<bool>> restore,
+            Action refreshed, Action<Exception> failed,
+            CancellationToken cancellation,
+            Func<TimeSpan, CancellationToken,
+                Task> delay = null)
         {
-            Func<System.TimeSpan, System.Threading.CancellationToken,
-                System.Threading.Tasks.Task> wait = delay ?? System.Threading.Tasks.Task.Delay;
+            Func<TimeSpan, CancellationToken,
+                Task> wait = delay ?? Task.Delay;
             // Rechecks once a minute. Failures go to the failed callback, whose own exceptions are
             // swallowed, and the loop continues. Only cancellation of the outer token ends it.
             while (!cancellation.IsCancellationRequested)
             {
                 try
                 {
-                    await wait(System.TimeSpan.FromMinutes(1), cancellation);
+                    await wait(TimeSpan.FromMinutes(1), cancellation);
                     cancellation.ThrowIfCancellationRequested();
                     if (!shouldCheck()) continue;
                     await restore(cancellation);
                     cancellation.ThrowIfCancellationRequested();
                     if (shouldCheck()) refreshed();
                 }
-                catch (System.OperationCanceledException) when (cancellation.IsCancellationRequested)
+                catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
                 {
                     break;
                 }
-                catch (System.Exception error)
+                catch (Exception error)
                 {
-                    try { failed(error); } catch (System.Exception) { }
+                    try { failed(error); } catch (Exception) { }
                 }
             }
         }
